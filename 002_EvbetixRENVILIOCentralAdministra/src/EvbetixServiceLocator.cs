@@ -1,0 +1,41 @@
+/*
+ * Wraps the host's global service locator. On first access it registers singleton mappings for the
+ * online-licensing, products and product-licensing services with the host's dependency container,
+ * so later lookups through Locator can resolve them.
+ */
+using Matrix42.Hosting.Contracts;
+using Matrix42.Hosting.Contracts.DependencyResolver;
+
+using Evbetix.RENVILIO.CentralAdministration.BizLogic;
+using Evbetix.RENVILIO.CentralAdministration.Contracts.ServiceContracts;
+using Evbetix.RENVILIO.Common.ServiceContracts;
+
+namespace Evbetix.RENVILIO.CentralAdministration.Engine
+{
+  public class EvbetixServiceLocator
+  {
+    private static EvbetixServiceLocator instance;
+    public static EvbetixServiceLocator Instance
+    {
+      get
+      {
+        // The constructor, and with it the registration, runs only on the first access, while
+        // instance is still null.
+        if (instance == null)
+        {
+          instance = new EvbetixServiceLocator();
+        }
+        return instance;
+      }
+    }
+
+    private EvbetixServiceLocator()
+    {
+      var mainServices = ServiceLocator.Current.GetInstance<IDependencyContainer>();
+      mainServices.RegisterSingletonType<IOnlineLicensingService, OnlineLicensingService>(false);
+      mainServices.RegisterSingletonType<IProductsService, ProductsService>(false);
+      mainServices.RegisterSingletonType<IProductLicensingService, ProductLicensingService>(false);
+    }
+    public IServiceLocator Locator => ServiceLocator.Current;
+  }
+}
