@@ -5,6 +5,7 @@
  * always finds each key. For example, it sees "DisableDownloads": false rather than a missing
  * field, and "RegistrationToken": null rather than no token key.
  */
+using Evbetix.RENVILIO.Common.DataContracts;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 

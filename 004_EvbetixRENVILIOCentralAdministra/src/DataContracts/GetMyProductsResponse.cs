@@ -3,6 +3,7 @@
  * property is always written, so a false flag appears explicitly in JSON; OnlineProducts extends
  * this type with a state.
  */
+using Evbetix.RENVILIO.Common.DataContracts;
 using Newtonsoft.Json;
 
 namespace Evbetix.RENVILIO.CentralAdministration.Contracts.DataContracts

@@ -23,6 +23,13 @@ namespace Evbetix.RENVILIO.Common.Analyzers
         public override ImmutableArray<DiagnosticDescriptor> SupportedDiagnostics
             => ImmutableArray.Create(ASQL001);
 
+        public override void Initialize(AnalysisContext context)
+        {
+            context.ConfigureGeneratedCodeAnalysis(GeneratedCodeAnalysisFlags.None);
+            context.EnableConcurrentExecution();
+            context.RegisterSyntaxNodeAction(AnalyzeAssignmentExpression, SyntaxKind.SimpleAssignmentExpression);
+        }
+
         private void AnalyzeAssignmentExpression(SyntaxNodeAnalysisContext context)
         {
             AssignmentExpressionSyntax assignment = (AssignmentExpressionSyntax)context.Node;

@@ -8,6 +8,9 @@ namespace Evbetix.RENVILIO.Common.DataContracts
 		Invalid,
 		Expired,
 		Malformed,
-        InvalidProduct
+        InvalidProduct,
+		Licensed,
+		NotLicensedToThisDevice,
+		DownloadKeyDownloadError
 	}
 }

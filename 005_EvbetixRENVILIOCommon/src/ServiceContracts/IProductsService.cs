@@ -6,6 +6,8 @@ namespace Evbetix.RENVILIO.Common.ServiceContracts
 	[Obsolete("Please use IProductLicensingService")]
 	public interface IProductsService
 	{
+		Product GetProduct(Guid productID);
+
 		[Obsolete("Please use IProductLicensingService.IsLicensed", true)]
 		bool IsLicensed(Guid productID);
 
