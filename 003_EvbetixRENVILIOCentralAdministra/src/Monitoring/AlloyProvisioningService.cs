@@ -28,7 +28,7 @@ namespace Evbetix.RENVILIO.CentralAdministration.BizLogic.Monitoring
         private const string ProgramName = "alloy-windows-amd64.exe";
         private const string UninstallerName = "uninstall.exe";
         private const string ConfigurationName = "config.alloy";
-        /// <summary>sc.exe's exit code for a service that does not exist.</summary>
+        /// <summary>sc.exe's error code for a service that does not exist, which it prints as "FAILED 1060".</summary>
         private const int ServiceDoesNotExist = 1060;
         private static readonly TimeSpan ServiceWaitTimeout = TimeSpan.FromSeconds(30);
         private static readonly HttpClient Http = new HttpClient();
@@ -139,7 +139,7 @@ prometheus.remote_write ""evbetix"" {{
         private async Task<ServiceControllerStatus?> QueryServiceAsync(CancellationToken ct)
         {
             var (exitCode, output) = await RunAsync(LocalPath("Alloy.ScPath"), "query " + Setting("Alloy.ServiceName"), ct, false);
-            if (exitCode == ServiceDoesNotExist)
+            if (output.Contains("FAILED " + ServiceDoesNotExist))
                 return null;
             var state = Regex.Match(output, @"STATE\s*:\s*(\d+)");
             if (exitCode != 0 || !state.Success)

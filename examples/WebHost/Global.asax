@@ -1,0 +1,1 @@
+<%@ Application Inherits="Evbetix.Examples.WebHost.Global" Language="C#" %>
