@@ -128,7 +128,7 @@ namespace Evbetix.RENVILIO.Workflows.Common.ServiceConnections
 		{
 			switch (type)
 			{
-				case HttpContentType.JSON: return "application/json; charset=utf-8";
+				case HttpContentType.JSON: return "application/json"; // StringContent adds "; charset=utf-8" from its encoding
 				case HttpContentType.XML: return "application/xml";
 				case HttpContentType.TEXT: return "text/plain";
 				case HttpContentType.HTML: return "text/html";

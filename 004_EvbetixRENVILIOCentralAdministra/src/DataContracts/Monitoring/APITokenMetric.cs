@@ -18,7 +18,7 @@ namespace Evbetix.RENVILIO.CentralAdministration.Contracts.DataContracts.Monitor
         [Metric("valid", MetricKind.Gauge, "Whether the API token is valid")]
         public bool Valid { get; internal set; }
 
-        [Metric("valid_until", MetricKind.Gauge, "Expiration date of the API token")]
+        [Metric("valid_until", MetricKind.Gauge, "Expiration date of the API token", AsUnixTimestamp = true)]
         public DateTime? ValidUntil { get; internal set; }
 
         [Label("check_valid")]
