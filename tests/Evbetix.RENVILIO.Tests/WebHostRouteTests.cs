@@ -5,8 +5,10 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using Evbetix.RENVILIO.CentralAdministration.BizLogic.Monitoring;
 using Evbetix.RENVILIO.CentralAdministration.Contracts.DataContracts;
 using Evbetix.RENVILIO.Common.DataContracts;
+using Matrix42.Logging.Contracts;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -123,9 +125,11 @@ namespace Evbetix.RENVILIO.Tests
         }
 
         [Fact]
-        public async Task TestAuth_is_accepted_with_the_configured_credentials()
+        public async Task TestAuth_is_accepted_with_the_configured_credentials_and_refused_with_others()
         {
             Assert.Equal("true", await host.Get("Monitoring/TestAuth"));
+            // This process's settings hold a wrong password for the same endpoint.
+            Assert.False(await new AlloyProvisioningService(LogFactory.GetLog(GetType())).TestAuthAsync());
         }
     }
 
