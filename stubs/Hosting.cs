@@ -2,7 +2,7 @@
  * Stand-in for the Matrix42 platform's dependency container and service locators (the platform
  * itself is not here). The container builds a type through its public constructor with the most
  * parameters, resolving each argument from itself, keeps registered singletons, and registers the
- * platform services that the extension resolves. The host creates it and sets both locators.
+ * platform services that the extension resolves. The host starts it through PlatformHost.Start.
  */
 using System;
 using System.Collections.Generic;
@@ -110,6 +110,23 @@ namespace Matrix42.Hosting
             var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).FirstOrDefault()
                 ?? throw new InvalidOperationException("No public constructor on " + type.FullName);
             return constructor.Invoke(constructor.GetParameters().Select(p => Resolve(p.ParameterType)).ToArray());
+        }
+    }
+
+    public static class PlatformHost
+    {
+        /// <summary>
+        /// Loads the platform data that the setting PlatformDataFile names (relative to the
+        /// application's folder), creates the container and sets both service locators to it.
+        /// </summary>
+        public static DependencyContainer Start()
+        {
+            update4u.SPS.DataLayer.SPSDataEngine.Instance().Load(System.IO.Path.Combine(
+                AppDomain.CurrentDomain.BaseDirectory, System.Configuration.ConfigurationManager.AppSettings["PlatformDataFile"]));
+            var container = new DependencyContainer();
+            ServiceLocator.SetLocator(container);
+            Microsoft.Practices.ServiceLocation.ServiceLocator.SetLocatorProvider(() => new CommonServiceLocatorAdapter(container));
+            return container;
         }
     }
 

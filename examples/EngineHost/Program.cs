@@ -4,12 +4,9 @@
  * services, then create MaintenanceController and run its worker once.
  */
 using System;
-using System.Configuration;
-using System.IO;
 using Evbetix.RENVILIO.CentralAdministration.Engine;
 using Matrix42.Engines.Contracts.DataContracts;
 using Matrix42.Hosting;
-using update4u.SPS.DataLayer;
 
 namespace Evbetix.Examples.EngineHost
 {
@@ -17,10 +14,7 @@ namespace Evbetix.Examples.EngineHost
     {
         public static void Main()
         {
-            SPSDataEngine.Instance().Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["PlatformDataFile"]));
-            var container = new DependencyContainer();
-            Matrix42.Hosting.Contracts.DependencyResolver.ServiceLocator.SetLocator(container);
-            Microsoft.Practices.ServiceLocation.ServiceLocator.SetLocatorProvider(() => new CommonServiceLocatorAdapter(container));
+            PlatformHost.Start();
             var registered = EvbetixServiceLocator.Instance;
 
             Console.WriteLine("Maintenance run started.");

@@ -5,15 +5,12 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Configuration;
-using System.IO;
 using System.Linq;
 using System.Web;
 using System.Web.Http;
 using System.Web.Http.Dependencies;
 using Evbetix.RENVILIO.CentralAdministration.Engine;
 using Matrix42.Hosting;
-using update4u.SPS.DataLayer;
 
 namespace Evbetix.Examples.WebHost
 {
@@ -21,10 +18,7 @@ namespace Evbetix.Examples.WebHost
     {
         protected void Application_Start()
         {
-            SPSDataEngine.Instance().Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["PlatformDataFile"]));
-            var container = new DependencyContainer();
-            Matrix42.Hosting.Contracts.DependencyResolver.ServiceLocator.SetLocator(container);
-            Microsoft.Practices.ServiceLocation.ServiceLocator.SetLocatorProvider(() => new CommonServiceLocatorAdapter(container));
+            var container = PlatformHost.Start();
             var registered = EvbetixServiceLocator.Instance;
 
             GlobalConfiguration.Configure(config =>

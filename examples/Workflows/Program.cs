@@ -18,7 +18,6 @@ using Evbetix.RENVILIO.Workflows.Common.ServiceConnections;
 using Matrix42.Hosting;
 using Matrix42.Http.Client.Contracts;
 using Matrix42.Workflows.Contracts;
-using update4u.SPS.DataLayer;
 
 namespace Evbetix.Examples.Workflows
 {
@@ -36,10 +35,7 @@ namespace Evbetix.Examples.Workflows
         public static void Main(string[] args)
         {
             var productId = args.Length > 0 ? new Guid(args[0]) : new Guid("3f1c2b7a-5d4e-4a8b-9c01-2e3f4a5b6c7d");
-            SPSDataEngine.Instance().Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["PlatformDataFile"]));
-            var container = new DependencyContainer();
-            Matrix42.Hosting.Contracts.DependencyResolver.ServiceLocator.SetLocator(container);
-            Microsoft.Practices.ServiceLocation.ServiceLocator.SetLocatorProvider(() => new CommonServiceLocatorAdapter(container));
+            PlatformHost.Start();
             var registered = EvbetixServiceLocator.Instance;
 
             var webServices = new WebApiClient(ConfigurationManager.AppSettings["WebHostUrl"], new Dictionary<Guid, string>

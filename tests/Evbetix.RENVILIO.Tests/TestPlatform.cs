@@ -23,14 +23,12 @@ namespace Evbetix.RENVILIO.Tests
 
         public static DependencyContainer Start()
         {
-            LoadData();
             if (container == null)
             {
-                container = new DependencyContainer();
-                Matrix42.Hosting.Contracts.DependencyResolver.ServiceLocator.SetLocator(container);
-                Microsoft.Practices.ServiceLocation.ServiceLocator.SetLocatorProvider(() => new CommonServiceLocatorAdapter(container));
+                container = PlatformHost.Start();
                 var registered = EvbetixServiceLocator.Instance;
             }
+            LoadData();
             File.Delete(StoreFile);
             return container;
         }
