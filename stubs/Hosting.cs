@@ -115,14 +115,17 @@ namespace Matrix42.Hosting
 
     public static class PlatformHost
     {
-        /// <summary>
-        /// Loads the platform data that the setting PlatformDataFile names (relative to the
-        /// application's folder), creates the container and sets both service locators to it.
-        /// </summary>
-        public static DependencyContainer Start()
+        /// <summary>Loads the platform data that the setting PlatformDataFile names (relative to the application's folder).</summary>
+        public static void LoadData()
         {
             update4u.SPS.DataLayer.SPSDataEngine.Instance().Load(System.IO.Path.Combine(
                 AppDomain.CurrentDomain.BaseDirectory, System.Configuration.ConfigurationManager.AppSettings["PlatformDataFile"]));
+        }
+
+        /// <summary>Loads the platform data, creates the container and sets both service locators to it.</summary>
+        public static DependencyContainer Start()
+        {
+            LoadData();
             var container = new DependencyContainer();
             ServiceLocator.SetLocator(container);
             Microsoft.Practices.ServiceLocation.ServiceLocator.SetLocatorProvider(() => new CommonServiceLocatorAdapter(container));

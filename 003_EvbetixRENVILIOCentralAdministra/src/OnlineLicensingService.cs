@@ -5,6 +5,7 @@
  * there is one. A refusal or an unreachable server is logged and turned into each member's own
  * result; it never reaches the caller as an exception.
  */
+using Evbetix.RENVILIO.CentralAdministration.BizLogic.Monitoring;
 using Evbetix.RENVILIO.CentralAdministration.Contracts.DataContracts;
 using Evbetix.RENVILIO.CentralAdministration.Contracts.ServiceContracts;
 using Evbetix.RENVILIO.Common.DataContracts;
@@ -22,7 +23,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
-using update4u.SPS.DataLayer;
 
 namespace Evbetix.RENVILIO.CentralAdministration.BizLogic
 {
@@ -61,7 +61,7 @@ namespace Evbetix.RENVILIO.CentralAdministration.BizLogic
             {
                 try
                 {
-                    response = await PostAsync<FetchProductResponse>("FetchProducts", BuildRequest(productsService.GetProducts()), store).ConfigureAwait(false);
+                    response = await PostAsync<FetchProductResponse>("FetchProducts", BuildRequest(), store).ConfigureAwait(false);
                 }
                 catch (HttpRequestException ex)
                 {
@@ -83,7 +83,7 @@ namespace Evbetix.RENVILIO.CentralAdministration.BizLogic
         {
             try
             {
-                var body = new { Registration = request, Installation = BuildRequest(productsService.GetProducts()) };
+                var body = new { Registration = request, Installation = BuildRequest() };
                 var token = await PostAsync<string>("Register", body, LicensingStore.Read()).ConfigureAwait(false);
                 LicensingStore.Update(store =>
                 {
@@ -108,7 +108,7 @@ namespace Evbetix.RENVILIO.CentralAdministration.BizLogic
         {
             try
             {
-                var body = new { TermsVersion = termsVersion, Installation = BuildRequest(productsService.GetProducts()) };
+                var body = new { TermsVersion = termsVersion, Installation = BuildRequest() };
                 await PostAsync<object>("AcceptTerms", body, LicensingStore.Read()).ConfigureAwait(false);
                 LicensingStore.Update(store => store.AcceptedTermsVersion = termsVersion);
             }
@@ -127,14 +127,7 @@ namespace Evbetix.RENVILIO.CentralAdministration.BizLogic
         {
             using (dependencyResolver?.Get<IUnpersonalizedSecurityContext>())
             {
-                var request = new FragmentRequestBase(SPSDataEngineSchemaReader.ClassGetIDFromName("SPSUserClassBase"), ColumnSelectOption.List, "UserType")
-                {
-                    IsSecured = update4u.SPS.DataLayer.Security.IsSecured.No,
-                    Where = "1=1"
-                };
-                request.Load();
-
-                return request.DataSet.Tables[0].AsEnumerable()
+                return MetricsDataRepository.Load("SPSUserClassBase", "UserType", "1=1").AsEnumerable()
                     .Select(row => row.Field<int?>("UserType"))
                     .Where(code => code.HasValue)
                     .All(code => Enum.IsDefined(typeof(GetMyProductsRequest.Usertype), code.Value));
@@ -167,7 +160,7 @@ namespace Evbetix.RENVILIO.CentralAdministration.BizLogic
         {
             try
             {
-                var body = new { Product = productID, Installation = BuildRequest(productsService.GetProducts()) };
+                var body = new { Product = productID, Installation = BuildRequest() };
                 var license = await PostAsync<string>("FetchLicense", body, LicensingStore.Read()).ConfigureAwait(false);
                 return productLicensingService.ActivateLicense(productID, license);
             }
@@ -184,6 +177,8 @@ namespace Evbetix.RENVILIO.CentralAdministration.BizLogic
                 return RegistrationState.Offline;
             return store.RegistrationToken != null ? RegistrationState.Registered : RegistrationState.Unregistered;
         }
+
+        private GetMyProductsRequest BuildRequest() => BuildRequest(productsService.GetProducts());
 
         private static GetMyProductsRequest BuildRequest(IEnumerable<Product> products)
         {

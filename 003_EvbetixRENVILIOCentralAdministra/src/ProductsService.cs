@@ -2,12 +2,12 @@
  * Lists the installed products from the platform's product class, and hands the obsolete
  * licensing members on to the product licensing service.
  */
+using Evbetix.RENVILIO.CentralAdministration.BizLogic.Monitoring;
 using Evbetix.RENVILIO.Common.DataContracts;
 using Evbetix.RENVILIO.Common.ServiceContracts;
 using System;
 using System.Data;
 using System.Linq;
-using update4u.SPS.DataLayer;
 
 namespace Evbetix.RENVILIO.CentralAdministration.BizLogic
 {
@@ -22,14 +22,7 @@ namespace Evbetix.RENVILIO.CentralAdministration.BizLogic
 
         public Product[] GetProducts()
         {
-            var request = new FragmentRequestBase(SPSDataEngineSchemaReader.ClassGetIDFromName("EVBETIXProductClassBase"), ColumnSelectOption.List, "ID, Name")
-            {
-                IsSecured = update4u.SPS.DataLayer.Security.IsSecured.No,
-                Where = "1=1"
-            };
-            request.Load();
-
-            return request.DataSet.Tables[0].AsEnumerable()
+            return MetricsDataRepository.Load("EVBETIXProductClassBase", "ID, Name", "1=1").AsEnumerable()
                 .Select(row => new Product { ID = row.Field<Guid>("ID"), Name = row.Field<string>("Name") })
                 .ToArray();
         }

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
 using Evbetix.RENVILIO.CentralAdministration.Engine;
 using Matrix42.Hosting;
-using update4u.SPS.DataLayer;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -28,14 +26,14 @@ namespace Evbetix.RENVILIO.Tests
                 container = PlatformHost.Start();
                 var registered = EvbetixServiceLocator.Instance;
             }
-            LoadData();
+            else
+            {
+                // Loads the data file afresh, undoing what an earlier test changed.
+                PlatformHost.LoadData();
+            }
             File.Delete(StoreFile);
             return container;
         }
-
-        /// <summary>Loads the example data file afresh, undoing what a test changed.</summary>
-        public static void LoadData() =>
-            SPSDataEngine.Instance().Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["PlatformDataFile"]));
 
         public static string StoreFile => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "licensing.json");
     }

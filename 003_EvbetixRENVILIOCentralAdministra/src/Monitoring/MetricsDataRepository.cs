@@ -372,7 +372,7 @@ namespace Evbetix.RENVILIO.CentralAdministration.BizLogic.Monitoring
         /// <param name="columns"></param>
         /// <param name="filter"></param>
         /// <returns></returns>
-        private DataTable Load(string className, string columns, string filter)
+        internal static DataTable Load(string className, string columns, string filter)
         {
             // Resolves the class name to its class ID and selects the given column expressions,
             // written in the data layer's own syntax with aliases and SUBQUERY. The Where text is
