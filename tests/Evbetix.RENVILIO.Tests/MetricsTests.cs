@@ -49,6 +49,18 @@ namespace Evbetix.RENVILIO.Tests
         }
 
         [Fact]
+        public void Statistics_without_uploaded_attachments_report_a_size_of_zero()
+        {
+            var statistics = Table("SchemaVersion").Rows[0];
+            statistics["attachments_count"] = 0;
+            statistics["attachments_size"] = DBNull.Value;
+
+            var metric = new MetricsDataRepository(container, container.Get<Matrix42.Logging.Contracts.ILog>()).LoadStatisticMetrics();
+            Assert.Equal(0, metric.Attachments);
+            Assert.Equal(0L, metric.AttachmentsSize);
+        }
+
+        [Fact]
         public void A_permission_denial_skips_its_query_from_then_on_while_other_failures_are_retried()
         {
             var repository = new MetricsDataRepository(container, container.Get<Matrix42.Logging.Contracts.ILog>());

@@ -587,7 +587,8 @@ ISNULL(UpdatedBy[FirstName + ' ' + LastName],UpdatedBy.LastName) as UpdatedBy,
             // SchemaVersion only serves as the row source for the five SUBQUERY totals, which
             // never reference it, so each row repeats the same figures. Emails are pending when
             // not sent and status is not 3003, sent when Sent = 1 with status 3001, and failed on
-            // status 3003 whatever Sent holds. Attachment figures count only uploaded files.
+            // status 3003 whatever Sent holds. Attachment figures count only uploaded files; with
+            // none, SUM gives NULL and the size is 0.
             var metric = Load("SchemaVersion",
 @"
 SUBQUERY(SPSEmailClassBase as e, COUNT(all,1), e.Status <> 3003 AND e.Sent = 0) as pending_email,
@@ -641,7 +642,7 @@ SUBQUERY(DWPFileInfo as dwp, SUM(dwp.Size), dwp.Uploaded = 1) as attachments_siz
                     SentEmails = row.Field<int>("sent_email"),
                     FailedEmails = row.Field<int>("failed_email"),
                     Attachments = row.Field<int>("attachments_count"),
-                    AttachmentsSize = row.Field<long>("attachments_size"),
+                    AttachmentsSize = row.Field<long?>("attachments_size") ?? 0,
                     CurrentSessions = currentSessions
                 };
             }).First();

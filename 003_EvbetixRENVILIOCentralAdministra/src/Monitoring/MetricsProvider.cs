@@ -20,6 +20,7 @@ namespace Evbetix.RENVILIO.CentralAdministration.BizLogic.Monitoring
     public class MetricsProvider : IMetricsProvider
     {
         private readonly IMetricsDataRepository metricsDataRepository;
+        private readonly ILog logger = LogFactory.GetLog(typeof(MetricsProvider));
 
         private const string SqlServerDatabaseMetricPrefix = "evbetix_wsm_sqlserver";
 
@@ -157,8 +158,9 @@ namespace Evbetix.RENVILIO.CentralAdministration.BizLogic.Monitoring
                 block();
                 success = true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                logger.Error("Failed to collect the " + metricType + " metrics.", ex);
             }
             finally
             {

@@ -31,7 +31,7 @@ namespace Evbetix.RENVILIO.CentralAdministration.BizLogic.Monitoring
         public PrometheusMetricsBuilder Help(string name, string help)
         {
             _writer.Write("# HELP "); _writer.Write(name); _writer.Write(' ');
-            _writer.Write(help ?? ""); _writer.Write('\n');
+            _writer.Write((help ?? "").Replace("\\", "\\\\").Replace("\n", "\\n")); _writer.Write('\n');
             return this;
         }
         public PrometheusMetricsBuilder Type(string name, MetricType type)

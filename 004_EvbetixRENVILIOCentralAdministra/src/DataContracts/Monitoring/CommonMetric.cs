@@ -3,13 +3,13 @@ using Evbetix.RENVILIO.CentralAdministration.Contracts.DataContracts.Monitoring.
 namespace Evbetix.RENVILIO.CentralAdministration.Contracts.DataContracts.Monitoring
 {
 	/// <summary>
-	/// Counters of this class share one prefix; the attribute carries it so the metric names need
+	/// Metrics of this class share one prefix; the attribute carries it so the metric names need
 	/// not repeat it.
 	/// </summary>
 	[MetricPrefix("evbetix_wsm")]
 	public class CommonMetric
 	{
-		[Metric("emails_pending", MetricKind.Counter, "Amount of pending emails.")]
+		[Metric("emails_pending", MetricKind.Gauge, "Amount of pending emails.")]
 		public int PendingEmails { get; internal set; }
 
 		[Metric("emails_sent", MetricKind.Counter, "Amount of sent emails.")]
