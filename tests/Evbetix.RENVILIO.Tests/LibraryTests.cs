@@ -3,6 +3,8 @@ using System.Activities;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Evbetix.RENVILIO.Common.Analyzers;
 using Evbetix.RENVILIO.Workflows.Common;
 using Evbetix.RENVILIO.Workflows.Common.ServiceConnections;
@@ -81,6 +83,8 @@ namespace Evbetix.RENVILIO.Tests
                 Assert.Equal("PUT {\"Name\":\"x\"}", ServiceConnectionHelper.Put<object, Item>(context, Connection, Endpoint, "items/1", body).Result.Name);
                 Assert.Equal("DELETE ", ServiceConnectionHelper.Delete<Item>(context, Connection, Endpoint, "items/1").Result.Name);
                 Assert.Equal("DELETE {\"Name\":\"x\"}", ServiceConnectionHelper.Delete<object, Item>(context, Connection, Endpoint, "items", body).Result.Name);
+                Assert.Equal("POST plain x", ServiceConnectionHelper.Post<string, Item>(context, Connection, Endpoint, "items", "plain x", HttpContentType.TEXT).Result.Name);
+                Assert.Matches("^PUT <Item [^>]*><Name>x</Name></Item>$", ServiceConnectionHelper.Put<Item, Item>(context, Connection, Endpoint, "items/1", new Item { Name = "x" }, HttpContentType.XML).Result.Name);
                 Assert.All(server.Requests, r => Assert.Equal("Basic dGVzdDpzZWNyZXQ=", r.Authorization));
                 Assert.Equal("/items/1", server.Requests[0].Path);
 
@@ -100,7 +104,23 @@ namespace Evbetix.RENVILIO.Tests
                 Assert.Equal("ok", ServiceConnectionHelper.Get<Item>(remote, Connection, Endpoint, "items").Result.Name);
                 Assert.Equal("?connectionId=" + Connection, server.Requests[0].Query);
                 Assert.Equal("Bearer remote", server.Requests[1].Authorization);
+
+                // A call in the internal engine that is still building its body while the remote one
+                // goes out on the same client keeps its own authorization.
+                var slow = new SlowBody();
+                var local = Task.Run(() => ServiceConnectionHelper.Post<SlowBody, Item>(new NativeActivityContext(), Connection, Endpoint, "items", slow));
+                slow.Reading.Wait(5000);
+                ServiceConnectionHelper.Get<Item>(remote, Connection, Endpoint, "items").Wait();
+                slow.Resume.Set();
+                local.Result.ToString();
+                Assert.Equal("Basic dGVzdDpzZWNyZXQ=", server.Requests.Last().Authorization);
             }
+        }
+
+        public class SlowBody
+        {
+            [Newtonsoft.Json.JsonIgnore] public readonly ManualResetEventSlim Reading = new ManualResetEventSlim(), Resume = new ManualResetEventSlim();
+            public string Name { get { Reading.Set(); Resume.Wait(5000); return "slow"; } }
         }
 
         [Fact]

@@ -1,10 +1,13 @@
 using System;
 using System.Activities;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using System.Xml;
+using System.Xml.Serialization;
 using Matrix42.Common;
 using Matrix42.Http.Client.Contracts;
 using Matrix42.ServiceConnection.Contracts;
@@ -92,32 +95,35 @@ namespace Evbetix.RENVILIO.Workflows.Common.ServiceConnections
 
 		HttpClient GetClient(HttpClientPurpose purpose)
 		{
-			HttpClient httpClient;
-			if (clients.TryGetValue(purpose, out httpClient))
+			lock (clients)
 			{
-				return httpClient;
-			}
+				HttpClient httpClient;
+				if (clients.TryGetValue(purpose, out httpClient))
+				{
+					return httpClient;
+				}
 
-			var handler = new HttpClientHandler
-			{
-				Proxy = System.Net.WebRequest.GetSystemWebProxy()
-			};
+				var handler = new HttpClientHandler
+				{
+					Proxy = System.Net.WebRequest.GetSystemWebProxy()
+				};
 
-			if (purpose.Username != null)
-			{
-				handler.Proxy.Credentials = new NetworkCredential(purpose.Username, purpose.Password);
-			}
-			else
-			{
-				handler.Proxy.Credentials = CredentialCache.DefaultNetworkCredentials;
-			}
+				if (purpose.Username != null)
+				{
+					handler.Proxy.Credentials = new NetworkCredential(purpose.Username, purpose.Password);
+				}
+				else
+				{
+					handler.Proxy.Credentials = CredentialCache.DefaultNetworkCredentials;
+				}
 
-			var client = new HttpClient(handler);
-			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-			client.BaseAddress = purpose.Uri;
-			client.Timeout = TimeSpan.FromSeconds(GLOBAL_HTTPCLIENT_TIMEOUT);
-			clients.Add(purpose, client);
-			return client;
+				var client = new HttpClient(handler);
+				ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+				client.BaseAddress = purpose.Uri;
+				client.Timeout = TimeSpan.FromSeconds(GLOBAL_HTTPCLIENT_TIMEOUT);
+				clients.Add(purpose, client);
+				return client;
+			}
 		}
 	}
 
@@ -154,11 +160,13 @@ namespace Evbetix.RENVILIO.Workflows.Common.ServiceConnections
 				var client = clientCache.GetClient(baseUrl, userName, password);
 
 				var authData = GetAuthData(context, serviceConnectionId);
-				client.DefaultRequestHeaders.Authorization = System.Net.Http.Headers.AuthenticationHeaderValue.Parse(authData.AuthHeader);
+				var authorization = System.Net.Http.Headers.AuthenticationHeaderValue.Parse(authData.AuthHeader);
 
 				HttpContent requestContent = GetRequestContent(requestData, contentType);
 				endpoint = endpoint.TrimStart('/');
-				var response = await client.PostAsync(endpoint, requestContent);
+				var postRequestMessage = new HttpRequestMessage(HttpMethod.Post, endpoint) { Content = requestContent };
+				postRequestMessage.Headers.Authorization = authorization;
+				var response = await client.SendAsync(postRequestMessage);
 				var responseData = await response.Content.ReadAsStringAsync();
 				return JsonConvert.DeserializeObject<ResponseType>(responseData);
 			}
@@ -176,11 +184,13 @@ namespace Evbetix.RENVILIO.Workflows.Common.ServiceConnections
 				var client = clientCache.GetClient(baseUrl, userName, password);
 
 				var authData = GetAuthData(context, serviceConnectionId);
-				client.DefaultRequestHeaders.Authorization = System.Net.Http.Headers.AuthenticationHeaderValue.Parse(authData.AuthHeader);
+				var authorization = System.Net.Http.Headers.AuthenticationHeaderValue.Parse(authData.AuthHeader);
 
 				HttpContent requestContent = GetRequestContent(requestData, contentType);
 				endpoint = endpoint.TrimStart('/');
-				var response = await client.PutAsync(endpoint, requestContent);
+				var putRequestMessage = new HttpRequestMessage(HttpMethod.Put, endpoint) { Content = requestContent };
+				putRequestMessage.Headers.Authorization = authorization;
+				var response = await client.SendAsync(putRequestMessage);
 				var responseData = await response.Content.ReadAsStringAsync();
 				return JsonConvert.DeserializeObject<ResponseType>(responseData);
 			}
@@ -198,9 +208,11 @@ namespace Evbetix.RENVILIO.Workflows.Common.ServiceConnections
 				var client = clientCache.GetClient(baseUrl, userName, password);
 
 				var authData = GetAuthData(context, serviceConnectionId);
-				client.DefaultRequestHeaders.Authorization = System.Net.Http.Headers.AuthenticationHeaderValue.Parse(authData.AuthHeader);
+				var authorization = System.Net.Http.Headers.AuthenticationHeaderValue.Parse(authData.AuthHeader);
 				endpoint = endpoint.TrimStart('/');
-				var response = await client.GetAsync(endpoint);
+				var getRequestMessage = new HttpRequestMessage(HttpMethod.Get, endpoint);
+				getRequestMessage.Headers.Authorization = authorization;
+				var response = await client.SendAsync(getRequestMessage);
 				var responseData = await response.Content.ReadAsStringAsync();
 				return JsonConvert.DeserializeObject<ResponseType>(responseData);
 			}
@@ -218,9 +230,11 @@ namespace Evbetix.RENVILIO.Workflows.Common.ServiceConnections
 				var client = clientCache.GetClient(baseUrl, userName, password);
 
 				var authData = GetAuthData(context, serviceConnectionId);
-				client.DefaultRequestHeaders.Authorization = System.Net.Http.Headers.AuthenticationHeaderValue.Parse(authData.AuthHeader);
+				var authorization = System.Net.Http.Headers.AuthenticationHeaderValue.Parse(authData.AuthHeader);
 				endpoint = endpoint.TrimStart('/');
-				var response = await client.DeleteAsync(endpoint);
+				var deleteRequestMessage = new HttpRequestMessage(HttpMethod.Delete, endpoint);
+				deleteRequestMessage.Headers.Authorization = authorization;
+				var response = await client.SendAsync(deleteRequestMessage);
 				var responseData = await response.Content.ReadAsStringAsync();
 				return JsonConvert.DeserializeObject<ResponseType>(responseData);
 			}
@@ -237,12 +251,13 @@ namespace Evbetix.RENVILIO.Workflows.Common.ServiceConnections
 				var client = clientCache.GetClient(baseUrl, userName, password);
 
 				var authData = GetAuthData(context, serviceConnectionId);
-				client.DefaultRequestHeaders.Authorization = System.Net.Http.Headers.AuthenticationHeaderValue.Parse(authData.AuthHeader);
+				var authorization = System.Net.Http.Headers.AuthenticationHeaderValue.Parse(authData.AuthHeader);
 
 				HttpContent requestContent = GetRequestContent(requestData, contentType);
 				endpoint = endpoint.TrimStart('/');
 				var deleteRequestMessage = new HttpRequestMessage(HttpMethod.Delete, endpoint);
 				deleteRequestMessage.Content = requestContent;
+				deleteRequestMessage.Headers.Authorization = authorization;
 
 				var response = await client.SendAsync(deleteRequestMessage);
 				var responseData = await response.Content.ReadAsStringAsync();
@@ -257,10 +272,21 @@ namespace Evbetix.RENVILIO.Workflows.Common.ServiceConnections
 
 		private static HttpContent GetRequestContent<RequestType>(RequestType requestData, HttpContentType contentType)
 		{
-			var requestJson = JsonConvert.SerializeObject(requestData);
+			string requestBody;
+			if (contentType == HttpContentType.XML && requestData != null && !(requestData is string))
+			{
+				var xml = new StringBuilder();
+				using (var writer = XmlWriter.Create(xml, new XmlWriterSettings { OmitXmlDeclaration = true }))
+					new XmlSerializer(requestData.GetType()).Serialize(writer, requestData);
+				requestBody = xml.ToString();
+			}
+			else if (contentType == HttpContentType.XML || contentType == HttpContentType.TEXT || contentType == HttpContentType.HTML)
+				requestBody = Convert.ToString(requestData, CultureInfo.InvariantCulture);
+			else
+				requestBody = JsonConvert.SerializeObject(requestData);
 
 			var contentTypeString = contentType.AsString();
-			return new StringContent(requestJson, Encoding.UTF8, contentTypeString);
+			return new StringContent(requestBody, Encoding.UTF8, contentTypeString);
 		}
 
 		public static ServiceConnectionAuthData GetAuthData(NativeActivityContext context, Guid serviceConnectionId)
