@@ -63,7 +63,7 @@ namespace Evbetix.RENVILIO.CentralAdministration.BizLogic.Monitoring
                     if (i > 0) _writer.Write(',');
                     _writer.Write(arr[i].Item1);
                     _writer.Write("=\"");
-                    _writer.Write(E(arr[i].Item2));
+                    _writer.Write(EscapeLabelValue(arr[i].Item2));
                     _writer.Write('"');
                 }
                 _writer.Write('}');
@@ -89,7 +89,7 @@ namespace Evbetix.RENVILIO.CentralAdministration.BizLogic.Monitoring
                 default: return "gauge";
             }
         }
-        private static string E(string v)
+        private static string EscapeLabelValue(string v)
         {
             if (v == null) v = string.Empty;
             return v.Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\"", "\\\"");
