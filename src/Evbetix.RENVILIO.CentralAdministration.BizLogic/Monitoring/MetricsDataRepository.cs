@@ -61,10 +61,10 @@ namespace Evbetix.RENVILIO.CentralAdministration.BizLogic.Monitoring
         /// LoadSqlServerMetrics. Nothing in this class removes entries, so once a key is added its
         /// query stays off until the process restarts.
         /// </summary>
-        private const string CooldownKeySqlServerInstanceCore = "sqlserver_instance_core";
-        private const string CooldownKeySqlServerInstanceWaiting = "sqlserver_instance_waiting_tasks";
-        private const string CooldownKeySqlServerInstanceIo = "sqlserver_instance_io";
-        private const string CooldownKeySqlServerInstanceCpu = "sqlserver_instance_cpu";
+        private const string SkipKeySqlServerInstanceCore = "sqlserver_instance_core";
+        private const string SkipKeySqlServerInstanceWaiting = "sqlserver_instance_waiting_tasks";
+        private const string SkipKeySqlServerInstanceIo = "sqlserver_instance_io";
+        private const string SkipKeySqlServerInstanceCpu = "sqlserver_instance_cpu";
 
         /// <summary>
         /// Used only to fetch the IAuthorizationCache for the current session count.
@@ -1170,7 +1170,7 @@ SUBQUERY(
 
             // Instance/database core counters, each part in its own try/catch so that a missing
             // permission does not block the other queries.
-            if (!IsPermissionSkipped(CooldownKeySqlServerInstanceCore))
+            if (!IsPermissionSkipped(SkipKeySqlServerInstanceCore))
             {
                 // One round trip returns all five values. The hit ratio needs both the counter and
                 // its base, because the DMV stores the ratio as a raw pair.
@@ -1217,13 +1217,13 @@ SUBQUERY(
                 {
                     // Only permission-style failures add the skip key. Other errors are just
                     // logged at Debug, and the section runs again on the next scrape.
-                    if (IsPermissionStyleFailure(ex)) SetPermissionSkipped(CooldownKeySqlServerInstanceCore);
+                    if (IsPermissionStyleFailure(ex)) SetPermissionSkipped(SkipKeySqlServerInstanceCore);
                     logger.Debug("Failed to load SQL Server instance metrics (core).", ex);
                 }
             }
 
             // Waiting tasks (sys.dm_os_waiting_tasks).
-            if (!IsPermissionSkipped(CooldownKeySqlServerInstanceWaiting))
+            if (!IsPermissionSkipped(SkipKeySqlServerInstanceWaiting))
             {
                 // Counts every row of sys.dm_os_waiting_tasks across the instance, with no filter.
                 const string queryWaiting = @"SELECT COUNT(*) AS waiting_tasks_count FROM sys.dm_os_waiting_tasks;";
@@ -1248,13 +1248,13 @@ SUBQUERY(
                 {
                     // Same rule as the core section: only a permission-style failure stops this
                     // query for later scrapes.
-                    if (IsPermissionStyleFailure(ex)) SetPermissionSkipped(CooldownKeySqlServerInstanceWaiting);
+                    if (IsPermissionStyleFailure(ex)) SetPermissionSkipped(SkipKeySqlServerInstanceWaiting);
                     logger.Debug("Failed to load SQL Server instance metrics (waiting tasks).", ex);
                 }
             }
 
             // IO per database: bytes read/written cumulative (sys.dm_io_virtual_file_stats).
-            if (!IsPermissionSkipped(CooldownKeySqlServerInstanceIo))
+            if (!IsPermissionSkipped(SkipKeySqlServerInstanceIo))
             {
                 // Passing NULL for both arguments covers every file of every database, so these
                 // are instance-wide cumulative byte totals. ISNULL turns an empty result into 0.
@@ -1285,13 +1285,13 @@ SUBQUERY(
                 }
                 catch (Exception ex)
                 {
-                    if (IsPermissionStyleFailure(ex)) SetPermissionSkipped(CooldownKeySqlServerInstanceIo);
+                    if (IsPermissionStyleFailure(ex)) SetPermissionSkipped(SkipKeySqlServerInstanceIo);
                     logger.Debug("Failed to load SQL Server instance metrics (IO).", ex);
                 }
             }
 
             // Instance CPU percent (raw counter / 10 = percent) - sys.dm_os_performance_counters.
-            if (!IsPermissionSkipped(CooldownKeySqlServerInstanceCpu))
+            if (!IsPermissionSkipped(SkipKeySqlServerInstanceCpu))
             {
                 // Reads the 'CPU usage %' counter of the default resource pool only.
                 const string queryCpu = @"SELECT cntr_value AS processor_time_pct_raw FROM sys.dm_os_performance_counters WHERE object_name LIKE '%Resource Pool Stats%' AND counter_name = N'CPU usage %' AND instance_name = N'default';";
@@ -1316,7 +1316,7 @@ SUBQUERY(
                 }
                 catch (Exception ex)
                 {
-                    if (IsPermissionStyleFailure(ex)) SetPermissionSkipped(CooldownKeySqlServerInstanceCpu);
+                    if (IsPermissionStyleFailure(ex)) SetPermissionSkipped(SkipKeySqlServerInstanceCpu);
                     logger.Debug("Failed to load SQL Server instance metrics (CPU).", ex);
                 }
             }
@@ -1335,7 +1335,7 @@ SUBQUERY(
             // then both levels for the history database. Each source has its own skip key and
             // failure handling.
             var rows = new List<SqlServerDatabaseMetricRow>();
-            if (!IsPermissionSkipped(CooldownKeySqlServerDbLevel1))
+            if (!IsPermissionSkipped(SkipKeySqlServerDbLevel1))
             {
                 try
                 {
@@ -1369,13 +1369,13 @@ SUBQUERY(
                 }
                 catch (Exception ex)
                 {
-                    if (IsPermissionStyleFailure(ex)) SetPermissionSkipped(CooldownKeySqlServerDbLevel1);
+                    if (IsPermissionStyleFailure(ex)) SetPermissionSkipped(SkipKeySqlServerDbLevel1);
                     logger.Debug("Failed to load SQL Server database metrics (Level 1 - VIEW DATABASE STATE).", ex);
                 }
             }
 
             // Level 2: Backup ages from msdb (needs msdb access), own try so Level 1 metrics are not dropped
-            if (!IsPermissionSkipped(CooldownKeySqlServerDbLevel2))
+            if (!IsPermissionSkipped(SkipKeySqlServerDbLevel2))
             {
                 // Needs read access to msdb.dbo.backupset. A denial here leaves the Level 1 rows
                 // already collected in place.
@@ -1406,7 +1406,7 @@ SUBQUERY(
                 }
                 catch (Exception ex)
                 {
-                    if (IsPermissionStyleFailure(ex)) SetPermissionSkipped(CooldownKeySqlServerDbLevel2);
+                    if (IsPermissionStyleFailure(ex)) SetPermissionSkipped(SkipKeySqlServerDbLevel2);
                     logger.Debug("Failed to load SQL Server database metrics (Level 2 - msdb backup ages). Skipping backup metrics.", ex);
                 }
             }
@@ -1415,7 +1415,7 @@ SUBQUERY(
             var historyConnectionString = GetHistoryDatabaseConnectionString();
             // History metrics only run when a connection string is configured and the history key
             // is not skipped. One key covers both history levels.
-            if (!string.IsNullOrWhiteSpace(historyConnectionString) && !IsPermissionSkipped(CooldownKeySqlServerDbHistory))
+            if (!string.IsNullOrWhiteSpace(historyConnectionString) && !IsPermissionSkipped(SkipKeySqlServerDbHistory))
             {
                 RunDatabaseMetricsOnConnection(historyConnectionString, rows);
             }
@@ -1543,14 +1543,14 @@ SUBQUERY(
                         // Uses the same history key as the outer catch, so a permission denial on
                         // msdb alone stops all history metrics, Level 1 included, on later
                         // scrapes.
-                        if (IsPermissionStyleFailure(ex)) SetPermissionSkipped(CooldownKeySqlServerDbHistory);
+                        if (IsPermissionStyleFailure(ex)) SetPermissionSkipped(SkipKeySqlServerDbHistory);
                         logger.Debug("Failed to load SQL Server database metrics (Level 2 - msdb) for history database. Skipping backup metrics.", ex);
                     }
                 }
             }
             catch (Exception ex)
             {
-                if (IsPermissionStyleFailure(ex)) SetPermissionSkipped(CooldownKeySqlServerDbHistory);
+                if (IsPermissionStyleFailure(ex)) SetPermissionSkipped(SkipKeySqlServerDbHistory);
                 logger.Debug("Failed to load SQL Server database metrics for history database.", ex);
             }
         }
@@ -1595,9 +1595,9 @@ SELECT metric, label1 AS db_name, label2, value FROM metrics;";
         /// Skip keys for LoadSqlServerDatabaseMetrics. They share PermissionSkipKeys with the
         /// instance keys, so all keys must stay distinct when compared case-insensitively.
         /// </summary>
-        private const string CooldownKeySqlServerDbLevel1 = "sqlserver_db_level1";
-        private const string CooldownKeySqlServerDbLevel2 = "sqlserver_db_level2";
-        private const string CooldownKeySqlServerDbHistory = "sqlserver_db_history";
+        private const string SkipKeySqlServerDbLevel1 = "sqlserver_db_level1";
+        private const string SkipKeySqlServerDbLevel2 = "sqlserver_db_level2";
+        private const string SkipKeySqlServerDbHistory = "sqlserver_db_history";
         /// <summary>
         /// Setting name passed to the config provider's string indexer in
         /// GetHistoryDatabaseConnectionString.
