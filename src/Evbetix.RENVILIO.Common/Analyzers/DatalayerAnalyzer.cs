@@ -40,9 +40,9 @@ namespace Evbetix.RENVILIO.Common.Analyzers
 
                 if (symbol == "update4u.SPS.DataLayer.FragmentRequestBase.Where" && assignment.Right.GetType() != typeof(LiteralExpressionSyntax))
                 {
-                    var methodName = assignment.Left.ToString();
+                    var assignedMember = assignment.Left.ToString();
 
-                    var diag = Diagnostic.Create(ASQL001, assignment.GetLocation(), methodName);
+                    var diag = Diagnostic.Create(ASQL001, assignment.GetLocation(), assignedMember);
 
                     context.ReportDiagnostic(diag);
                 }
