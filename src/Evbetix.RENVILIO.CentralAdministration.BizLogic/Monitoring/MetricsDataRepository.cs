@@ -318,8 +318,7 @@ namespace Evbetix.RENVILIO.CentralAdministration.BizLogic.Monitoring
                 return false;
             }
 
-            var sqlEx = ex as SqlException;
-            if (sqlEx != null)
+            if (ex is SqlException sqlEx)
             {
                 // One error in the collection carrying any of the listed numbers is enough; this
                 // number check is the only test specific to SqlException.
@@ -606,7 +605,7 @@ SUBQUERY(DWPFileInfo as dwp, SUM(dwp.Size), dwp.Uploaded = 1) as attachments_siz
                 // reflection, because the Cache property is static and non-public on the generic
                 // base class.
                 IAuthorizationCache authCache = dependencyResolver.Get<IAuthorizationCache>();
-                if (authCache is CacheBase<AuthorizationInfo> authBase)
+                if (authCache is CacheBase<AuthorizationInfo>)
                 {
                     var type = authCache.GetType().BaseType;
                     // The direct base type must be the generic CacheBase`1. A class deriving from
@@ -634,7 +633,7 @@ SUBQUERY(DWPFileInfo as dwp, SUM(dwp.Size), dwp.Uploaded = 1) as attachments_siz
 
             // First() keeps one row, since every row carries the same totals, and throws if
             // SchemaVersion has no row at all.
-            var statistic = metric.AsEnumerable().Select(row =>
+            return metric.AsEnumerable().Select(row =>
             {
                 return new StatisticsMetric
                 {
@@ -646,8 +645,6 @@ SUBQUERY(DWPFileInfo as dwp, SUM(dwp.Size), dwp.Uploaded = 1) as attachments_siz
                     CurrentSessions = currentSessions
                 };
             }).First();
-
-            return statistic;
         }
 
         /// <summary>

@@ -165,7 +165,7 @@ namespace Evbetix.RENVILIO.CentralAdministration.BizLogic.Monitoring
             finally
             {
                 sw.Stop();
-                collectionResults.Add(new MetricCollectionResult() { MetricType = metricType, Success = success == true ? 1 : 0, DurationMs = sw.Elapsed.TotalMilliseconds });
+                collectionResults.Add(new MetricCollectionResult() { MetricType = metricType, Success = success ? 1 : 0, DurationMs = sw.Elapsed.TotalMilliseconds });
             }
         }
 
@@ -179,8 +179,7 @@ namespace Evbetix.RENVILIO.CentralAdministration.BizLogic.Monitoring
                 if (!declared.Contains(fullName))
                 {
                     declared.Add(fullName);
-                    string help;
-                    if (!SqlServerDatabaseMetricHelp.TryGetValue(row.MetricName, out help))
+                    if (!SqlServerDatabaseMetricHelp.TryGetValue(row.MetricName, out var help))
                         help = row.MetricName;
                     mb.Help(fullName, help).Type(fullName, MetricType.Gauge);
                 }
@@ -313,37 +312,31 @@ namespace Evbetix.RENVILIO.CentralAdministration.BizLogic.Monitoring
             }
             if (meta.AsUnixTimestamp)
             {
-                DateTime dt;
-                if (!TryGetDateTimeUtc(raw, out dt))
+                if (!TryGetDateTimeUtc(raw, out var dt))
                 {
                     return null;
                 }
-                var span = dt - UnixEpochUtc;
-                return span.TotalSeconds;
+                return (dt - UnixEpochUtc).TotalSeconds;
             }
-            if (raw is bool)
+            if (raw is bool b)
             {
-                var b = (bool)raw;
                 return b ? 1.0 : 0.0;
             }
-            var en = raw as Enum;
-            if (en != null)
+            if (raw is Enum en)
             {
                 return Convert.ToDouble(en, CultureInfo.InvariantCulture);
             }
-            if (raw is TimeSpan)
+            if (raw is TimeSpan ts)
             {
-                var ts = (TimeSpan)raw;
                 return ts.TotalSeconds;
             }
             if (raw is IConvertible)
             {
-                double d;
                 if (double.TryParse(
                     Convert.ToString(raw, CultureInfo.InvariantCulture),
                     NumberStyles.Any,
                     CultureInfo.InvariantCulture,
-                    out d))
+                    out var d))
                 {
                     return d;
                 }
@@ -353,9 +346,8 @@ namespace Evbetix.RENVILIO.CentralAdministration.BizLogic.Monitoring
 
         private bool TryGetDateTimeUtc(object raw, out DateTime dt)
         {
-            if (raw is DateTime)
+            if (raw is DateTime d)
             {
-                var d = (DateTime)raw;
                 dt = (d.Kind == DateTimeKind.Utc) ? d : d.ToUniversalTime();
                 return true;
             }

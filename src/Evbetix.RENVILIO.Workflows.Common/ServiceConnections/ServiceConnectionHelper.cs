@@ -97,8 +97,7 @@ namespace Evbetix.RENVILIO.Workflows.Common.ServiceConnections
 		{
 			lock (clients)
 			{
-				HttpClient httpClient;
-				if (clients.TryGetValue(purpose, out httpClient))
+				if (clients.TryGetValue(purpose, out var httpClient))
 				{
 					return httpClient;
 				}
@@ -285,8 +284,7 @@ namespace Evbetix.RENVILIO.Workflows.Common.ServiceConnections
 			else
 				requestBody = JsonConvert.SerializeObject(requestData);
 
-			var contentTypeString = contentType.AsString();
-			return new StringContent(requestBody, Encoding.UTF8, contentTypeString);
+			return new StringContent(requestBody, Encoding.UTF8, contentType.AsString());
 		}
 
 		public static ServiceConnectionAuthData GetAuthData(NativeActivityContext context, Guid serviceConnectionId)
